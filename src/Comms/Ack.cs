@@ -1,0 +1,6 @@
+namespace brateZa.Comms
+{
+	public class Ack
+	{
+	}
+}

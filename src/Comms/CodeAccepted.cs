@@ -1,0 +1,10 @@
+namespace brateZa.Comms
+{
+	public class CodeAccepted
+	{
+		public CodeAccepted()
+		{
+			
+		}
+	}
+}

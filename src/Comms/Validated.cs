@@ -1,0 +1,7 @@
+namespace brateZa.Comms
+{
+	public class Validated
+	{
+		public bool Success;
+	}
+}

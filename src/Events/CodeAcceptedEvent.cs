@@ -1,0 +1,12 @@
+using brateZa.Comms;
+
+namespace brateZa.Events
+{
+	public class CodeAcceptedEvent : IEvent
+	{
+		public CodeAcceptedEvent()
+		{
+			
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace brateZa.Events
+{
+	public class DeviceSelectedEvent : IEvent
+	{
+		public DeviceBroadcastEvent Device { get; private set; }
+		public DeviceSelectedEvent(DeviceBroadcastEvent device)
+		{
+			Device = device;
+		}
+	}
+}

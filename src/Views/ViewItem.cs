@@ -1,0 +1,9 @@
+namespace brateZa.Views
+{
+	public enum ViewItem
+	{
+		Setup,
+		Zones,
+		Count // Used for swiping
+	}
+}
