@@ -138,19 +138,25 @@ namespace brateZa {
             public const int keypad_zone_sensors = 2131165184;
             
             // aapt resource value: 0x7f070012
-            public const int setup_broadcast = 2131165202;
+            public const int broadcast = 2131165202;
             
             // aapt resource value: 0x7f070011
-            public const int setup_device_list = 2131165201;
+            public const int keypadList = 2131165201;
             
             // aapt resource value: 0x7f070014
-            public const int validation_code = 2131165204;
+            public const int temporaryCode = 2131165204;
             
             // aapt resource value: 0x7f070013
-            public const int validation_hint = 2131165203;
+            public const int questionLabel = 2131165203;
             
             // aapt resource value: 0x7f070010
             public const int viewpager = 2131165200;
+            
+            // aapt resource value: 0x7f070017
+            public const int areaContainer = 2131165207;
+            
+            // aapt resource value: 0x7f070018
+            public const int stateLabel = 2131165208;
             
             static Id() {
                 global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -164,7 +170,7 @@ namespace brateZa {
         {
             
             // aapt resource value: 0x7f030000
-            public const int CenteredListItem = 2130903040;
+            public const int DeviceListItem = 2130903040;
             
             // aapt resource value: 0x7f030001
             public const int Keypad = 2130903041;
@@ -173,13 +179,13 @@ namespace brateZa {
             public const int Main = 2130903042;
             
             // aapt resource value: 0x7f030003
-            public const int Setup = 2130903043;
+            public const int SetupLayout = 2130903043;
             
             // aapt resource value: 0x7f030004
-            public const int Validate = 2130903044;
+            public const int ValidateCode = 2130903044;
             
             // aapt resource value: 0x7f030005
-            public const int Zones = 2130903045;
+            public const int ZonesLayout = 2130903045;
             
             static Layout() {
                 global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -193,22 +199,22 @@ namespace brateZa {
         {
             
             // aapt resource value: 0x7f050018
-            public const int AlarmStateAlarmed = 2131034136;
+            public const int zoneStateDescription_Alarmed = 2131034136;
             
             // aapt resource value: 0x7f050017
-            public const int AlarmStateAlarming = 2131034135;
+            public const int zoneStateDescription_Alarming = 2131034135;
             
             // aapt resource value: 0x7f050015
-            public const int AlarmStateArmed = 2131034133;
+            public const int zoneStateDescription_Armed = 2131034133;
             
             // aapt resource value: 0x7f050014
-            public const int AlarmStateArming = 2131034132;
+            public const int zoneStateDescription_Arming = 2131034132;
             
             // aapt resource value: 0x7f050019
-            public const int AlarmStateCooldown = 2131034137;
+            public const int zoneStateDescription_Cooldown = 2131034137;
             
             // aapt resource value: 0x7f050013
-            public const int AlarmStateDisarmed = 2131034131;
+            public const int zoneStateDescription_Disarmed = 2131034131;
             
             // aapt resource value: 0x7f050011
             public const int AlarmStateLabel = 2131034129;
@@ -217,7 +223,7 @@ namespace brateZa {
             public const int AlarmStateUnknown = 2131034130;
             
             // aapt resource value: 0x7f050016
-            public const int AlarmStateWarning = 2131034134;
+            public const int zoneStateDescription_Warning = 2131034134;
             
             // aapt resource value: 0x7f050000
             public const int ApplicationName = 2131034112;
@@ -241,7 +247,7 @@ namespace brateZa {
             public const int DisarmLabel = 2131034139;
             
             // aapt resource value: 0x7f05000c
-            public const int DisconnectedState = 2131034124;
+            public const int disconnected = 2131034124;
             
             // aapt resource value: 0x7f05000e
             public const int KeypadHelp = 2131034126;
@@ -262,22 +268,31 @@ namespace brateZa {
             public const int SetupHelp = 2131034125;
             
             // aapt resource value: 0x7f050002
-            public const int SetupTitle = 2131034114;
+            public const int setup = 2131034114;
             
             // aapt resource value: 0x7f05000a
             public const int ValidationHint = 2131034122;
             
             // aapt resource value: 0x7f050009
-            public const int ValidationTitle = 2131034121;
+            public const int validate_name = 2131034121;
             
             // aapt resource value: 0x7f050010
-            public const int ZoneInfo = 2131034128;
+            public const int zoneToString = 2131034128;
             
             // aapt resource value: 0x7f05001c
             public const int ZoneNotLabelled = 2131034140;
 
             // aapt resource value: 0x7f050003
-            public const int ZonesTitle = 2131034115;
+            public const int zones = 2131034115;
+            
+            // aapt resource value: 0x7f05001d
+            public const int discovering = 2131034141;
+            
+            // aapt resource value: 0x7f05001e
+            public const int faq_link = 2131034142;
+            
+            // aapt resource value: 0x7f05001f
+            public const int unknown = 2131034143;
 
             static String()
             {

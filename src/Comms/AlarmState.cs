@@ -5,13 +5,15 @@ namespace brateZa.Comms
 {
 	public class AlarmState
 	{
-		public enum ZoneType
+		public enum SensorType
 		{
 			AZT_PIR = 0,
 			AZT_Smoke = 1,
 			AZT_Panic = 2,
 			AZT_Tamper = 3,
-			AZT_Disabled = 4
+			AZT_Disabled = 4,
+			AZT_GeneralPurpose = 5,
+			AST_Delay = 6
 		}
 
 		public enum ZoneState
@@ -29,7 +31,7 @@ namespace brateZa.Comms
 		public class Sensor
 		{
 			public string Name;
-			public ZoneType Type;
+			public SensorType Type;
 			public ZoneState State;
 		}
 

@@ -9,9 +9,9 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using brateZa.Comms.AlarmAreas;
-using brateZa.Comms.AlarmState;
-using brateZa.Comms.AlarmUsers;
+using static brateZa.Comms.AlarmAreas;
+using static brateZa.Comms.AlarmState;
+using static brateZa.Comms.AlarmUsers;
 using brateZa.Events;
 using EventHandler = brateZa.Events.EventHandler;
 

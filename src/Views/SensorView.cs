@@ -3,7 +3,7 @@ using Android.Content;
 using Android.Views;
 using Android.Views.Animations;
 using Android.Widget;
-using brateZa.Comms.AlarmState;
+using static brateZa.Comms.AlarmState;
 
 namespace brateZa.Views
 {

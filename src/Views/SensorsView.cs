@@ -5,7 +5,7 @@ using Android.Runtime;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using brateZa.Comms.AlarmState;
+using static brateZa.Comms.AlarmState;
 
 namespace brateZa.Views
 {

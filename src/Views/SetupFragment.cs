@@ -4,7 +4,6 @@ using Android.Content;
 using Android.Support.V4.App;
 using Android.Views;
 using Android.Widget;
-using brateZa.Comms.Discovery;
 using brateZa.Events;
 
 namespace brateZa.Views

@@ -6,12 +6,11 @@ using Android.Support.V4.App;
 using Android.Views;
 using Android.Widget;
 using brateZa.Events;
-using brateZa.Comms.AlarmState;
-using brateZa.Comms.AlarmAreas;
+using static brateZa.Comms.AlarmState;
+using static brateZa.Comms.AlarmAreas;
 using Newtonsoft.Json;
 using Android.Media;
 using System;
-using brateZa.Comms.Commands.UtilityCommands;
 using Android.Preferences;
 using System.Linq;
 

@@ -1,0 +1,6 @@
+namespace brateZa.Events
+{
+	public interface IEvent
+	{
+	}
+}
