@@ -75,7 +75,7 @@ namespace brateZa.Services
 			{
 				using (UdpClient client = new UdpClient())
 				{
-					IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, 11020);
+					IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("BROADCAST_ADDRESS") ?? "255.255.255.255"), 11020);
 					Byte[] sendBytes = Encoding.UTF8.GetBytes("?");
 	
 					client.Send(sendBytes, sendBytes.Length, endPoint);
