@@ -34,7 +34,7 @@ namespace Panel
 		public async Task RunAsync()
 		{
 			byte[] buffer = new byte[4096];
-			List<byte> frame = null;  // null outside a frame: heartbeats and other stray bytes are dropped
+			List<byte> frame = null;  // null outside a frame: heartbeats (zero bytes) are printed, other stray bytes dropped
 			try
 			{
 				int count;
@@ -57,6 +57,10 @@ namespace Panel
 						else if (frame != null)
 						{
 							frame.Add(buffer[i]);
+						}
+						else if (buffer[i] == 0 && (i == 0 || buffer[i - 1] != 0))
+						{
+							_panel.Print("<- heartbeat from " + Name);
 						}
 					}
 				}

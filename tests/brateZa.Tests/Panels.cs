@@ -32,6 +32,12 @@ namespace brateZa.Tests
 			StandIn = PanelStandIn.Start(Config);
 		}
 
+		/// <summary>The panel allows the test phone, as `allow` would have.</summary>
+		public void Allow(string serial)
+		{
+			File.WriteAllText(Path.Combine(Data, serial + ".txt"), "phone-1\n");
+		}
+
 		public void Command(string line)
 		{
 			StandIn.Command(line);

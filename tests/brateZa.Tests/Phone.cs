@@ -41,6 +41,21 @@ namespace brateZa.Tests
 			return Host.WaitFor(() => Host.Look().Contains(text), milliseconds);
 		}
 
+		/// <summary>Refresh, then a tap on the panel's entry in the list.</summary>
+		public void Connect(string entry)
+		{
+			Host.Tap("Refresh");
+			Assert.True(Shows("item \"" + entry + "\""));
+			Host.Tap(entry);
+		}
+
+		/// <summary>Taps the view of Look whose line holds this text.</summary>
+		public void TapLine(string text)
+		{
+			var line = Look.Split('\n').First(l => l.Contains(text));
+			Host.Tap(int.Parse(line.Trim().Split(' ')[0]));
+		}
+
 		public void Quit()
 		{
 			Host.Quit();
