@@ -68,7 +68,7 @@ namespace brateZa.Tests
 			{
 				Quit();
 			}
-			Assert.DoesNotContain(Host.Output, line => line.StartsWith("crash:"));
+			Assert.Null(Host.Output.Find(line => line.StartsWith("crash:")));
 		}
 	}
 }
