@@ -170,7 +170,7 @@ namespace brateZa.Tests
 
 				panels.Command("P1004 zone 1 warning");
 				Assert.True(phone.Printed("dialog: Area not labelled"));
-				Assert.Contains(phone.Host.Output, l => l.StartsWith("tone: Dtmf1"));
+				Assert.True(phone.Printed("tone: Dtmf1"));
 				panels.Command("P1004 zone 3 armed");
 				Assert.True(phone.Shows("Shed: Armed"));
 				panels.Command("P1004 zone 5 warning");
