@@ -22,6 +22,13 @@ namespace brateZa.Tests
 			return panels;
 		}
 
+		/// <summary>Connects to the farm panel and waits until its zones are known.</summary>
+		static void Connect(Phone phone)
+		{
+			phone.Connect("P1004 (127.0.0.4)");
+			Assert.True(phone.Shows("Button \"Yard\"\n"));
+		}
+
 		static bool[] ArmAndDisarm(Phone phone)
 		{
 			return phone.Host.Run(() => new[] { phone.Host.Find<Button>(Resource.Id.keypad_arm).Enabled, phone.Host.Find<Button>(Resource.Id.keypad_disarm).Enabled });
@@ -33,8 +40,7 @@ namespace brateZa.Tests
 			using (var panels = Farmer())
 			using (var phone = new Phone())
 			{
-				phone.Connect("P1004 (127.0.0.4)");
-				Assert.True(phone.Shows("Button \"Yard\"\n"));
+				Connect(phone);
 				var zones = string.Join("\n", phone.Look.Split('\n').Where(l => l.Contains("Button \"") || l.Contains("SensorView")).Select(l => l.Substring(4).Trim()));
 				Assert.Equal(string.Join("\n",
 					"Button \"Unknown\"",
@@ -73,8 +79,7 @@ namespace brateZa.Tests
 			using (var panels = Farmer())
 			using (var phone = new Phone())
 			{
-				phone.Connect("P1004 (127.0.0.4)");
-				Assert.True(phone.Shows("Button \"Yard\"\n"));
+				Connect(phone);
 				phone.Host.Tap("Yard");
 				Assert.True(phone.Shows("dialog \"Yard\""));
 				Assert.Contains("item \"Amy\" (chosen)\n", phone.Look);
@@ -123,8 +128,7 @@ namespace brateZa.Tests
 			using (var panels = Farmer())
 			using (var phone = new Phone())
 			{
-				phone.Connect("P1004 (127.0.0.4)");
-				Assert.True(phone.Shows("Button \"Yard\"\n"));
+				Connect(phone);
 				phone.Host.Tap("Yard");
 				Thread.Sleep(10000);
 				phone.Host.Tap("4");
@@ -148,8 +152,7 @@ namespace brateZa.Tests
 					phone.Host.Tap("Cancel");
 				}
 
-				phone.Connect("P1004 (127.0.0.4)");
-				Assert.True(phone.Shows("Button \"Yard\"\n"));
+				Connect(phone);
 				Check("Unknown", false, true);
 				Check("Yard", true, false);
 				panels.Command("P1004 zone 2 armed");
@@ -164,8 +167,7 @@ namespace brateZa.Tests
 			using (var panels = Farmer())
 			using (var phone = new Phone())
 			{
-				phone.Connect("P1004 (127.0.0.4)");
-				Assert.True(phone.Shows("Button \"Yard\"\n"));
+				Connect(phone);
 				Assert.DoesNotContain("dialog", phone.Look);
 
 				panels.Command("P1004 zone 1 warning");
@@ -192,7 +194,7 @@ namespace brateZa.Tests
 			{
 				int Tones(string tone, int from) => phone.Host.Output.Skip(from).Count(l => l.StartsWith("tone: " + tone + " "));
 
-				phone.Connect("P1004 (127.0.0.4)");
+				Connect(phone);
 				Assert.True(phone.Printed("tone: PropBeep2"));
 				var mark = phone.Mark;
 				Thread.Sleep(4500);
