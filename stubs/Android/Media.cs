@@ -7,11 +7,7 @@ namespace Android.Media
 {
 	public enum Stream
 	{
-		VoiceCall = 0,
-		System = 1,
-		Ring = 2,
-		Music = 3,
-		Alarm = 4
+		Music = 3
 	}
 
 	public enum Tone

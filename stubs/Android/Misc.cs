@@ -47,7 +47,6 @@ namespace Android.Graphics
 
 	public enum TypefaceStyle
 	{
-		Normal = 0,
 		Bold = 1
 	}
 
@@ -60,9 +59,7 @@ namespace Android.Util
 {
 	public enum ComplexUnitType
 	{
-		Px = 0,
-		Dip = 1,
-		Sp = 2
+		Dip = 1
 	}
 
 	public interface IAttributeSet

@@ -34,10 +34,7 @@ namespace Android.OS
 	[Flags]
 	public enum WakeLockFlags
 	{
-		Partial = 1,
-		Dim = 6,
-		Bright = 10,
-		Full = 26
+		Dim = 6
 	}
 
 	public class PowerManager

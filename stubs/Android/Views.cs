@@ -10,7 +10,6 @@ namespace Android.Views
 	[Flags]
 	public enum GravityFlags
 	{
-		NoGravity = 0,
 		Left = 3,
 		Top = 48,
 		Center = 17
@@ -137,7 +136,6 @@ namespace Android.Views
 
 		public class LayoutParams
 		{
-			public const int MatchParent = -1;
 			public const int WrapContent = -2;
 
 			public LayoutParams(int width, int height)

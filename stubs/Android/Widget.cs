@@ -19,8 +19,7 @@ namespace Android.Widget
 
 	public enum ToastLength
 	{
-		Short = 0,
-		Long = 1
+		Short = 0
 	}
 
 	public class TextView : View
@@ -149,6 +148,7 @@ namespace Android.Widget
 			return _items[position];
 		}
 
+		/// <summary>The screen reads the items each time it is looked at, so there is nothing to redraw.</summary>
 		public void NotifyDataSetChanged()
 		{
 		}
