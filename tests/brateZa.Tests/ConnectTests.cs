@@ -51,9 +51,7 @@ namespace brateZa.Tests
 			using (var panels = new Panels())
 			using (var phone = new Phone())
 			{
-				phone.Host.Tap("Refresh");
-				Assert.True(phone.Shows("item \"P1001 (127.0.0.1)\""));
-				phone.Host.Tap("P1001 (127.0.0.1)");
+				phone.Connect("P1001 (127.0.0.1)");
 				Assert.Contains("toast: Connecting to P1001", phone.Host.Output);
 
 				Assert.True(phone.Shows("dialog \"Validate this phone\""));
@@ -82,9 +80,7 @@ namespace brateZa.Tests
 			using (var panels = new Panels())
 			using (var phone = new Phone())
 			{
-				phone.Host.Tap("Refresh");
-				Assert.True(phone.Shows("item \"P1001 (127.0.0.1)\""));
-				phone.Host.Tap("P1001 (127.0.0.1)");
+				phone.Connect("P1001 (127.0.0.1)");
 				Assert.True(phone.Shows("dialog \"Validate this phone\""));
 
 				phone.Host.Tap("Cancel");
