@@ -25,7 +25,7 @@ namespace brateZa.Events
 			Action<IEvent> action;
 			if(_actions.TryGetValue(typeof(T), out action))
 			{
-				action(ev);
+				action?.Invoke(ev);
 			}
 		}
 		

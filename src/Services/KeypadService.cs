@@ -74,6 +74,7 @@ namespace brateZa.Services
 				}
 				catch(SocketException eSocket)
 				{
+					_eventHandler.Notify<ConnectionLostEvent>(new ConnectionLostEvent(device));
 					return;
 				}
 				catch(NullReferenceException eNullRef)

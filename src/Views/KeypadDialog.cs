@@ -99,6 +99,7 @@ namespace brateZa.Views
             dlg.DismissEvent += (sender, e) =>
                 {
                     tone.Dispose();
+                    timer.Dispose();
                     _eventHandler.UnSubscribe<ConnectionLostEvent>(subscriptionLostConnection);
                     _eventHandler.UnSubscribe<CodeAcceptedEvent>(subscriptionCodeAccepted);
                     _eventHandler.UnSubscribe<AreaSelectedEvent>(subscriptionAreaSelected);

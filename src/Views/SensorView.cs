@@ -66,6 +66,7 @@ namespace brateZa.Views
             Text = string.Empty;
             SetTextColor(Android.Graphics.Color.Gray);
             Clickable = false;
+            _sensor = null;
         }
 
         public void Set(Sensor zone)

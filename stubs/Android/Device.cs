@@ -227,7 +227,7 @@ namespace Android.Device
 					done.SetException(e);
 				}
 			});
-			if (!done.Task.Wait(TimeSpan.FromSeconds(30)))
+			if (!((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)))
 			{
 				throw new TimeoutException("The UI thread did not answer");
 			}

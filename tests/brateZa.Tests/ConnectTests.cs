@@ -75,6 +75,25 @@ namespace brateZa.Tests
 		}
 
 		[Fact]
+		public void APanelGoneWhenTappedIsTriedAgainUntilItAnswers()
+		{
+			using (var panels = new Panels())
+			using (var phone = new Phone())
+			{
+				phone.Host.Tap("Refresh");
+				Assert.True(phone.Shows("item \"P1001 (127.0.0.1)\""));
+				panels.Dispose();
+				phone.Host.Tap("P1001 (127.0.0.1)");
+				Assert.True(phone.Printed("toast: Connecting to P1001"));
+				Thread.Sleep(1500);
+
+				panels.Start();
+				Assert.True(phone.Shows("dialog \"Validate this phone\""));
+				Assert.Equal(1, panels.Count("<- Validate"));
+			}
+		}
+
+		[Fact]
 		public void CancellingValidationForgetsThePanelAndGoesBackToSetup()
 		{
 			using (var panels = new Panels())

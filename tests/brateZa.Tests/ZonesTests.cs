@@ -67,7 +67,7 @@ namespace brateZa.Tests
 				Assert.Contains("Button \"Yard\" disabled", phone.Look);
 				Assert.Equal(5, phone.Look.Split('\n').Count(l => l.Contains("SensorView \"\" #888888")));
 				mark = phone.Mark;
-				phone.TapLine("Pond: Alarmed");
+				phone.TapLine("SensorView \"\" #888888");
 				Thread.Sleep(200);
 				Assert.DoesNotContain(phone.Host.Output.Skip(mark), l => l.StartsWith("toast"));
 			}
