@@ -60,6 +60,10 @@ namespace brateZa.Services
 				{
 					
 				}
+				catch(SocketException eSocket) when (eSocket.SocketErrorCode == SocketError.OperationAborted)
+				{
+
+				}
 			};
 			_udp.BeginReceive(udpRx, null);
 		}
