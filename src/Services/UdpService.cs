@@ -64,6 +64,10 @@ namespace brateZa.Services
 				{
 
 				}
+				catch(NullReferenceException eNullRef)
+				{
+
+				}
 			};
 			_udp.BeginReceive(udpRx, null);
 		}
