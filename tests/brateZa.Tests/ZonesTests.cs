@@ -197,15 +197,15 @@ namespace brateZa.Tests
 				Connect(phone);
 				Assert.True(phone.Printed("tone: PropBeep2"));
 				var mark = phone.Mark;
-				Thread.Sleep(4500);
+				Thread.Sleep(6500);
 				Assert.InRange(Tones("PropBeep2", mark), 2, 3);
 
 				panels.Command("P1004 zone 5 alarming");
 				panels.Command("P1004 zone 1 warning");
 				Assert.True(phone.Shows("Door: Warning"));
 				mark = phone.Mark;
-				Thread.Sleep(2500);
-				Assert.InRange(Tones("CdmaAlertCallGuard", mark), 2, 3);
+				Thread.Sleep(5500);
+				Assert.InRange(Tones("CdmaAlertCallGuard", mark), 4, 6);
 				Assert.Equal(0, Tones("Dtmf1", mark) + Tones("PropBeep2", mark));
 
 				panels.Command("P1004 zone 5 disarmed");
