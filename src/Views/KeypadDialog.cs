@@ -179,7 +179,7 @@ namespace brateZa.Views
                 return;
 
             int zonesInArea = 0;
-            int zonesDisarmed = 0;
+            int zonesActive = 0;
             int zonesWarning = 0;
             int zonesAlarmed = 0;
             for (int index = 0; index < _area.ZoneMap.Length; index++)
@@ -196,11 +196,11 @@ namespace brateZa.Views
                         {
                             zonesWarning++;
                         }
-                        // Despite the name, this counts general purpose zones that are neither
-                        // disarmed nor state 0, which here means armed or active in some way.
-                        if (_sensors[index].State != ZoneState.AZS_Disarmed && _sensors[index].State != 0)
+                        // Counts general purpose zones that are neither disarmed nor unknown, which
+                        // here means armed or active in some way.
+                        if (_sensors[index].State != ZoneState.AZS_Disarmed && _sensors[index].State != ZoneState.AZS_Unknown)
                         {
-                            zonesDisarmed++;
+                            zonesActive++;
                         }
                     }
                     else
@@ -224,14 +224,14 @@ namespace brateZa.Views
             }
             // Arming is refused when every general purpose zone in the area is already in such a
             // state. For example 3 zones with 3 counted means nothing is left to arm.
-            if (zonesInArea > 0 && zonesInArea == zonesDisarmed)
+            if (zonesInArea > 0 && zonesInArea == zonesActive)
             {
                 canArm = false;
             }
 
             // Disarming is refused when no zone is counted active and no other sensor reports
             // trouble.
-            if (zonesDisarmed == 0 && zonesAlarmed == 0)
+            if (zonesActive == 0 && zonesAlarmed == 0)
             {
                 canDisarm = false;
             }
