@@ -45,8 +45,8 @@ namespace brateZa
 
         protected override void OnCreate(Bundle bundle)
         {
-            var p = (PowerManager)GetSystemService(Context.PowerService);
-            _wakelock = p.NewWakeLock(WakeLockFlags.Dim, "dranorex Keypad");
+            var powerManager = (PowerManager)GetSystemService(Context.PowerService);
+            _wakelock = powerManager.NewWakeLock(WakeLockFlags.Dim, "dranorex Keypad");
 
             // Services and subscriptions are created before the pager adapter, because the adapter
             // is handed the event handler and both services.
@@ -197,8 +197,8 @@ namespace brateZa
                 {
                     using (var reader = new JsonTextReader(textStream))
                     {
-                        var keyXml = new JsonSerializer().Deserialize<RSAParameters>(reader);
-                        _keypadService = new KeypadService(_eventHandler, keyXml);
+                        var publicKey = new JsonSerializer().Deserialize<RSAParameters>(reader);
+                        _keypadService = new KeypadService(_eventHandler, publicKey);
                     }
                 }
             }

@@ -49,10 +49,8 @@ namespace brateZa.Views
             // Touching outside must not close it, so the user answers explicitly.
             dlg.SetCanceledOnTouchOutside(false);
 
-            var pm = (PowerManager)owner.GetSystemService(Context.PowerService);
-
             // A lost connection closes the dialog, as the code can no longer be confirmed.
-            System.Action<IEvent> subscription = eventHandler.Subscribe((ConnectionLostEvent ConnectionLostEvent) =>
+            System.Action<IEvent> subscription = eventHandler.Subscribe((ConnectionLostEvent ev) =>
             {
                 dlg.Dismiss();
             });
