@@ -42,9 +42,8 @@ namespace brateZa.Views
 
         public void Show(Activity owner)
         {
-            // Created per dialog and disposed when it closes; its volume is 100, the maximum
-            // ToneGenerator takes.
-            var tone = new ToneGenerator(Stream.Music, 100);
+            // Created per dialog and disposed when it closes.
+            var tone = new ToneGenerator(Stream.Music, ToneGenerator.MaxVolume);
             var timer = new Timer();
 
             var view = owner.LayoutInflater.Inflate(Resource.Layout.Keypad, null);

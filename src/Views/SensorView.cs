@@ -128,7 +128,7 @@ namespace brateZa.Views
                 anim.Duration = animDuration;
                 anim.StartOffset = 20;
                 anim.RepeatMode = RepeatMode.Reverse;
-                anim.RepeatCount = -1;
+                anim.RepeatCount = Animation.Infinite;
                 StartAnimation(anim);
             }
             Clickable = true;

@@ -25,7 +25,7 @@ namespace brateZa.Views
             _udpService = udpService;
         }
 
-        public override int Count { get { return 2; } }
+        public override int Count { get { return (int)ViewItem.Count; } }
 
         public override Java.Lang.ICharSequence GetPageTitleFormatted(int position)
         {

@@ -38,7 +38,7 @@ namespace brateZa.Views
         {
             base.OnCreate(savedInstanceState);
             // One tone generator per fragment instance, released in OnDestroy.
-            _tone = new ToneGenerator(Stream.Music, 100);
+            _tone = new ToneGenerator(Stream.Music, ToneGenerator.MaxVolume);
         }
 
         public override void OnDestroy()

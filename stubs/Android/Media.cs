@@ -21,6 +21,7 @@ namespace Android.Media
 
 	public class ToneGenerator : IDisposable
 	{
+		public const int MaxVolume = 100;
 		readonly Stream _stream;
 		readonly int _volume;
 		bool _playing;

@@ -196,6 +196,7 @@ namespace Android.Views.Animations
 
 	public class Animation
 	{
+		public const int Infinite = -1;
 		public long Duration { get; set; }
 		public long StartOffset { get; set; }
 		public RepeatMode RepeatMode { get; set; } = RepeatMode.Restart;
