@@ -27,19 +27,19 @@ namespace brateZa.Views
             _devices = new ArrayAdapter<DeviceBroadcastEvent>(Activity, Resource.Layout.DeviceListItem);
             var list = view.FindViewById<ListView>(Resource.Id.keypadList);
             list.Adapter = _devices;
-            list.ItemClick += new EventHandler<AdapterView.ItemClickEventArgs>((object sender, AdapterView.ItemClickEventArgs e) =>
+            list.ItemClick += (object sender, AdapterView.ItemClickEventArgs e) =>
             {
                 var device = _devices.GetItem(e.Position);
                 ((MainActivity)Activity).Notify(new DeviceSelectedEvent(device));
-            });
+            };
             var button = view.FindViewById<Button>(Resource.Id.broadcast);
-            button.Click += new System.EventHandler((object sender, EventArgs e) => {
+            button.Click += (object sender, EventArgs e) => {
                 // The list is cleared before a new broadcast so only keypads answering this round
                 // appear.
                 _devices.Clear();
                 _devices.NotifyDataSetChanged();
                 ((MainActivity)Activity).Notify(new BroadcastRequestedEvent());
-            });
+            };
             return view;
         }
 

@@ -37,14 +37,14 @@ namespace brateZa.Views
             var codeView = view.FindViewById<TextView>(Resource.Id.temporaryCode);
             codeView.Text = temporaryCode;
 
-            dialog.SetPositiveButton(Android.Resource.String.Ok, new EventHandler<DialogClickEventArgs>((object dlgSender, DialogClickEventArgs dlgArgs) =>
+            dialog.SetPositiveButton(Android.Resource.String.Ok, (object dlgSender, DialogClickEventArgs dlgArgs) =>
             {
                 ok?.Invoke();
-            }));
-            dialog.SetNegativeButton(Android.Resource.String.Cancel,new EventHandler<DialogClickEventArgs>((object dlgSender, DialogClickEventArgs dlgArgs) =>
+            });
+            dialog.SetNegativeButton(Android.Resource.String.Cancel,(object dlgSender, DialogClickEventArgs dlgArgs) =>
             {
                 cancel?.Invoke();
-            }));
+            });
             var dlg = dialog.Create();
             // Touching outside must not close it, so the user answers explicitly.
             dlg.SetCanceledOnTouchOutside(false);
@@ -56,10 +56,10 @@ namespace brateZa.Views
             });
             // Every close path, by button or by lost connection, drops the subscription and
             // releases the dialog.
-            dlg.DismissEvent += new System.EventHandler((object sender, EventArgs args) => {
+            dlg.DismissEvent += (object sender, EventArgs args) => {
                 eventHandler.UnSubscribe<ConnectionLostEvent>(subscription);
                 dlg.Dispose();
-            });
+            };
             dlg.Show();
         }
     }

@@ -91,7 +91,7 @@ namespace brateZa.Views
             _toneTimer = new Timer();
             // The timer fires on a pool thread and reads _sensors at that moment, so the tone
             // always follows the latest state.
-            _toneTimer.Elapsed += new ElapsedEventHandler((object sender, ElapsedEventArgs e) => { GenerateStateTone(_sensors); });
+            _toneTimer.Elapsed += (object sender, ElapsedEventArgs e) => { GenerateStateTone(_sensors); };
         }
 
         /// <summary>
