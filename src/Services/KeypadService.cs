@@ -99,8 +99,7 @@ namespace brateZa.Services
 				{
 					try
 					{
-						int rxSize;
-						rxSize = _client.Client.EndReceive(arRx);
+						int rxSize = _client.Client.EndReceive(arRx);
 						if (rxSize > 0)
 						{
 							_packetHandler.ParseData(buffer, rxSize);
